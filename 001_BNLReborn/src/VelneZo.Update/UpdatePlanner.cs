@@ -80,3 +80,9 @@ public static class UpdatePlanner
         return result;
     }
 }
+
+public sealed record UpdatePlan(
+    UpdateManifest Manifest,
+    IReadOnlyList<ManagedFile> Downloads,
+    IReadOnlyList<string> Removals,
+    long DownloadBytes);

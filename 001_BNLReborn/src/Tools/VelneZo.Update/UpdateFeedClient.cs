@@ -72,7 +72,7 @@ public sealed class UpdateFeedClient
     public async Task<string> DownloadVerifiedAsync(Download download,string cacheRoot,IProgress<UpdateProgress>?progress=null,
         CancellationToken cancellationToken=default)
     {
-        var destination=Path.Combine(cacheRoot,download.Sha256);
+        var destination=Path.Combine(Directory.CreateDirectory(cacheRoot).FullName,download.Sha256);
         if(File.Exists(destination)&&await MatchesAsync(destination,download,cancellationToken))return destination;
         var partial=destination+".partial";
         var timer=Stopwatch.StartNew();
@@ -179,7 +179,7 @@ public sealed class UpdateFeedClient
         const long threshold=256L*1024;
         var small=wanted.Where(f=>f.Size>0&&f.Size<=threshold).DistinctBy(f=>f.Sha256.ToLowerInvariant()).ToArray();
         if(small.Length==0)return;
-        var packsPath=Path.Combine(cache,"packs.json");await File.WriteAllBytesAsync(packsPath,await ReadBoundedAsync(new Uri(_origin,$"packs/v1/{PackedDownloads.ContentKey(manifest)}.json"),
+        var packsPath=Path.Combine(Directory.CreateDirectory(cache).FullName,"packs.json");await File.WriteAllBytesAsync(packsPath,await ReadBoundedAsync(new Uri(_origin,$"packs/v1/{PackedDownloads.ContentKey(manifest)}.json"),
             16*1024*1024,cancellationToken),cancellationToken);var index=PackedDownloads.Load(packsPath);
         if(index is null||index.ContentKey!=PackedDownloads.ContentKey(manifest))return;
         var missing=small.Select(f=>f.Sha256.ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -221,6 +221,38 @@ public sealed class UpdateFeedClient
             }
             await source.DisposeAsync();File.Delete(path);
         });
+    }
+    /// <summary>Rebuild changed files from their installed bytes; a patch that fails leaves its file to the whole download.</summary>
+    public async Task PrefetchPatchesAsync(UpdateManifest manifest,IReadOnlyList<ManagedFile> wanted,string installRoot,string cache,
+        IProgress<UpdateProgress>? progress=null,CancellationToken cancellationToken=default)
+    {
+        PatchIndex? index;
+        try{index=JsonSerializer.Deserialize<PatchIndex>(await ReadBoundedAsync(new Uri(_origin,PatchIndexPath(manifest)),16*1024*1024,cancellationToken),JsonOptions);}
+        catch(Exception exception) when(exception is JsonException||exception is HttpRequestException{StatusCode:HttpStatusCode.NotFound}){return;}
+        var selected=SelectPatches(manifest,wanted,index);var number=0;
+        foreach(var (file,hops) in selected)
+        {
+            number++;var final=Path.Combine(cache,file.Sha256);var temporary=final+".patching";
+            if(File.Exists(final)&&await MatchesAsync(final,file,cancellationToken))continue;
+            var installed=InstallationSafety.ResolveManaged(installRoot,file.Path);
+            var size=File.Exists(installed)?new FileInfo(installed).Length:-1;
+            if(hops.All(h=>h.FromSize!=size))continue;
+            var candidate=await HashFileAsync(installed,cancellationToken);
+            if(hops.FirstOrDefault(h=>h.FromSize==size&&h.FromSha256.Equals(candidate,StringComparison.OrdinalIgnoreCase)) is not {} hop)continue;
+            progress?.Report(new("Downloading patches",0,hop.File.Size,number,selected.Count,file.Path,0,0));
+            try
+            {
+                var patch=await DownloadVerifiedAsync(hop.File,cache,null,cancellationToken);
+                var result=Apply(await File.ReadAllBytesAsync(installed,cancellationToken),await File.ReadAllBytesAsync(patch,cancellationToken),file.Size);
+                File.Delete(patch);
+                if(!Convert.ToHexString(SHA256.HashData(result)).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase))
+                    throw new CryptographicException("Patched file failed its signed game SHA-256 verification.");
+                InstallationSafety.RejectLinks(final);InstallationSafety.RejectLinks(temporary);
+                await File.WriteAllBytesAsync(temporary,result,cancellationToken);File.Move(temporary,final,true);
+            }
+            catch(Exception) when(!cancellationToken.IsCancellationRequested){}
+            finally{if(File.Exists(temporary))File.Delete(temporary);}
+        }
     }
     internal static List<(ManagedFile File,ObjectPatch[] Hops)> SelectPatches(UpdateManifest manifest,IReadOnlyList<ManagedFile> wanted,PatchIndex? index)
     {

@@ -29,4 +29,8 @@ public static class PackedDownloads
             manifest.Game.Files.DistinctBy(f => f.Sha256.ToLowerInvariant())
                 .OrderBy(f => f.Sha256.ToLowerInvariant(), StringComparer.Ordinal)
                 .Select(f => f.Sha256.ToLowerInvariant() + ":" + f.Size.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n"))))).ToLowerInvariant();
+
+    /// <summary>Reads a saved pack index; one of another schema is not understood and offers no packs.</summary>
+    public static ObjectPackIndex? Load(string path) =>
+        JsonSerializer.Deserialize<ObjectPackIndex>(File.ReadAllBytes(path)) is { SchemaVersion: 1 } index ? index : null;
 }

@@ -21,10 +21,10 @@ public sealed class UpdateCoordinator(UpdateFeedClient feed, string installRoot,
         UpdateManifest manifest,
         IProgress<UpdateProgress>? progress = null,
         CancellationToken cancellationToken = default,
-        bool repair = false)
+        bool allowRepair = false)
     {
         // Move the entire multi-gigabyte operation off the caller's thread.
-        return Task.Run(() => ApplyGameCoreAsync(manifest, progress, cancellationToken, repair), cancellationToken);
+        return Task.Run(() => ApplyGameCoreAsync(manifest, progress, cancellationToken, allowRepair), cancellationToken);
     }
 
     private async Task<UpdatePlan> ApplyGameCoreAsync(

@@ -23,3 +23,20 @@ public sealed record GamePayload(
 public sealed record LauncherPayload(
     [property: JsonPropertyName("version")] string Version,
     [property: JsonPropertyName("file")] Download File);
+
+public record Download(
+    [property: JsonPropertyName("url")] string Url,
+    [property: JsonPropertyName("sha256")] string Sha256,
+    [property: JsonPropertyName("size")] long Size);
+
+public sealed record ManagedFile(
+    [property: JsonPropertyName("path")] string Path,
+    string Url,
+    string Sha256,
+    long Size) : Download(Url, Sha256, Size);
+
+public sealed record NamedDownload(
+    [property: JsonPropertyName("name")] string Name,
+    string Url,
+    string Sha256,
+    long Size) : Download(Url, Sha256, Size);
