@@ -2,7 +2,7 @@ namespace VelneZo.Update;
 
 public sealed record PreparedInstaller(string Directory, IReadOnlyList<string> Files);
 
-/// <summary>Stages the signed installer files of a release under their validated names.</summary>
+/// <summary>Stages the installer files of a verified manifest under the names that its validation accepted.</summary>
 public sealed class InstallerBootstrapCoordinator(UpdateFeedClient feed, string workRoot)
 {
     public async Task<PreparedInstaller> PrepareAsync(UpdateManifest manifest, IProgress<UpdateProgress>? progress = null,
@@ -12,7 +12,6 @@ public sealed class InstallerBootstrapCoordinator(UpdateFeedClient feed, string 
         var files = new List<string>();
         foreach (var installer in manifest.Installer)
         {
-            UpdateFeedClient.ValidateInstallerName(installer.Name);
             var staged = Path.Combine(directory, installer.Name);
             InstallationSafety.RejectLinks(staged);
             var relay = new InlineProgress<UpdateProgress>(item => progress?.Report(item with
