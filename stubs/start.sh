@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 demo=$(mktemp -d)
 port=${PORT:-5080}
-dotnet publish 002_VelneZoLauncher/src/VelneZo.Launcher -c Release --use-current-runtime -o "$demo/install" -v quiet
+dotnet publish src/VelneZo.Launcher -c Release --use-current-runtime -o "$demo/install" -v quiet
 dotnet publish stubs/BNLReborn -c Release --use-current-runtime -p:DebugType=none -o "$demo/release" -v quiet
 mkdir -p "$demo/release/data"
 for map in arena harbor tower; do echo "BNL Reborn map: $map" > "$demo/release/data/$map.map"; done
