@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Buffers;
 
 namespace VelneZo.Update;
 
